@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace UtilitatPdf
+{
+    public partial class App : Application
+    {
+    }
+}

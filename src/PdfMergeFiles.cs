@@ -1,0 +1,134 @@
+using System;
+using System.IO;
+
+using iText.Kernel.Pdf;
+using iText.Kernel.Utils;
+
+namespace UtilitatPdf
+{
+    /// <summary>
+    /// Merges files pairwise: each second file is appended to the running result, which is then
+    /// written to a new random temp file.
+    /// </summary>
+    public class PdfMergeFiles
+    {
+        private PdfDocument _pdfDocument;
+        private PdfDocument _pdfDocument2;
+        private PdfMerger _pdfMerger;
+        private bool _mergeOK = false;
+
+        private string _oldtmpFile = string.Empty;
+        private string _tmpFile = string.Empty;
+        private string _tmpFile2 = string.Empty;
+        private string _FinalPdfFile = string.Empty;
+
+        /// <summary>
+        /// Every intermediate result goes here, and none of them is deleted.
+        /// </summary>
+        private static string tmpFolder = Path.GetTempPath();
+
+        //Constructor
+        public PdfMergeFiles(string FinalPdfFile, bool DeleteIfExists = true)
+        {
+            // An empty target would leave Copy nothing to write to.
+            if (string.IsNullOrEmpty(FinalPdfFile)) { throw new Exception(); }
+
+            _FinalPdfFile = FinalPdfFile;
+
+            if (DeleteIfExists)
+            {
+                if (new FileInfo(_FinalPdfFile).Exists) { File.Delete(_FinalPdfFile); }
+            }
+        }
+
+        /// <summary>
+        /// The first call only records the path; merging starts from the second call on.
+        /// </summary>
+        public bool AddFile(string PdfFilename)
+        {
+            checkVars(PdfFilename);
+
+            if (_mergeOK)
+            {
+                Random r = new Random();
+                // Range 1..99998 with a fresh Random each call, so two steps can draw the same
+                // name.
+                _oldtmpFile = tmpFolder + r.Next(1, 99999).ToString() + "tmpfile.pdf";
+
+                try
+                {
+                    // Append mode keeps the bytes of the running result as they are and adds the
+                    // new pages after them.
+                    _pdfDocument = new PdfDocument(new PdfReader(_tmpFile), new PdfWriter(_oldtmpFile), new StampingProperties().UseAppendMode());
+                    _pdfDocument2 = new PdfDocument(new PdfReader(_tmpFile2));
+
+                    _pdfMerger = new PdfMerger(_pdfDocument);
+                    // Takes every page of the second file, from page 1 to its page count.
+                    _pdfMerger.Merge(_pdfDocument2, 1, _pdfDocument2.GetNumberOfPages());
+
+                    Close();
+                }
+                catch (IOException e)
+                {
+                    // The new exception carries no message or inner exception, so the caller's
+                    // message box shows only the generic text.
+                    throw new IOException();
+                }
+                catch (Exception e)
+                {
+                    throw new Exception();
+                }
+                finally
+                {
+                    // Runs even on failure, so the next AddFile starts from the new temp path
+                    // whether it was written or not.
+                    _tmpFile = _oldtmpFile;
+                    _tmpFile2 = string.Empty;
+                    _oldtmpFile = string.Empty;
+                    _mergeOK = false;
+                }
+            }
+
+            return true;
+        }
+
+        /// <summary>
+        /// With a single AddFile call _tmpFile is still the source file, so that file is copied as
+        /// it is.
+        /// </summary>
+        public void Copy()
+        {
+            // Throws if the target exists; the constructor deleted it only when DeleteIfExists was
+            // true.
+            File.Copy(_tmpFile, _FinalPdfFile);
+        }
+
+        // Força alliberar recurs pdfDocument i pdfMerger
+        private void Close()
+        {
+            _pdfDocument?.Close();
+            _pdfDocument2?.Close();
+            _pdfMerger?.Close();
+        }
+
+        /// <summary>
+        /// Fills the first free slot; once _tmpFile is set, every later file goes to _tmpFile2.
+        /// </summary>
+        private void checkVars(string file)
+        {
+            if (string.IsNullOrEmpty(_tmpFile))
+            {
+                _tmpFile = file;
+            }
+            else
+            {
+                _tmpFile2 = file;
+            }
+
+            if (!string.IsNullOrEmpty(_tmpFile) && !string.IsNullOrEmpty(_tmpFile2))
+            {
+                _mergeOK = true;
+            }
+        }
+    }
+}
