@@ -16,7 +16,6 @@ using iText.Kernel.Utils;
 using iText.Forms;
 using iText.Forms.Fields;
 using System.Text.RegularExpressions;
-using iText.Layout.Borders;
 using iText.Signatures;
 using iText.Kernel.Pdf.Annot;
 using System.Reflection;
