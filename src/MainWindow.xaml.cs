@@ -357,7 +357,7 @@ namespace UtilitatPdf
                     if (!KeepSignatures)
                     {
                         // Flattens any form fields that remain, not only the signatures.
-                        form.FlattenFields();
+                        form?.FlattenFields();
                     }
 
                     // Set only after the loop finishes; an IOException leaves it false. Other
