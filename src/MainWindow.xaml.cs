@@ -130,8 +130,8 @@ namespace UtilitatPdf
                 return;
             }
             
-            // The check is case-sensitive: "a.PDF" becomes "a.PDF.pdf".
-            if (Path.GetExtension(filename) != ".pdf")
+            // The check ignores case: "a.PDF" stays as it is.
+            if (!Path.GetExtension(filename).Equals(".pdf", StringComparison.OrdinalIgnoreCase))
             {
                 filename += ".pdf";
             }
@@ -163,15 +163,15 @@ namespace UtilitatPdf
                 catch (IOException ex)
                 {
                     MessageBox.Show("S'ha produit un error quan s'intentava escriure el fitxer:\n" + ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                    return;
                 }
                 catch (Exception ex)
                 {
                     MessageBox.Show("S'ha produit un error desconegut:\n" + ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                    return;
                 }
             }
 
-            // Reached after a caught error too, so the list is cleared and the success message
-            // shows either way.
             MergeFileOut.Text = string.Empty;
             list.Clear();
 
@@ -212,7 +212,7 @@ namespace UtilitatPdf
                 // is ignored.
                 if (CheckSameFolder.IsChecked == false)
                 {
-                    if(Path.GetExtension(OutSignFile.Text) != ".pdf")
+                    if(!Path.GetExtension(OutSignFile.Text).Equals(".pdf", StringComparison.OrdinalIgnoreCase))
                     {
                         OutSignFile.Text += ".pdf";
                     }
@@ -377,8 +377,8 @@ namespace UtilitatPdf
         private static Cell CreateNewCell(string texto)
         {
             Cell cell = new Cell();
-            // Removes "\r" and "\n" so the extracted lines join without a space.
-            texto = texto.Replace("\n", "").Replace("\r", "");
+            // Removes "\r" and turns "\n" into a space, so the extracted lines join as words.
+            texto = texto.Replace("\n", " ").Replace("\r", "");
             Paragraph p = new Paragraph(texto).SetFontSize(7);
             cell.Add(p);
             return cell;
