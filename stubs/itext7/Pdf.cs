@@ -73,12 +73,12 @@ namespace iText.Kernel.Pdf
         public void Close()
         {
             if (_writer == null) { return; }
-            // PDFsharp's own deflate ends a stream short of what stricter readers expect, so the
-            // streams that it deflated are written again with .NET's, and new ones are left plain.
+            // PDFsharp's own deflate ends a stream short of what stricter readers expect, so each
+            // compressed stream is deflated again with .NET's, and new ones are left plain.
             Document.Options.CompressContentStreams = false;
             foreach (var dictionary in Document.Internals.GetAllObjects().OfType<PS.PdfDictionary>())
             {
-                if (dictionary.Stream == null || !dictionary.Stream.TryUnfilter()) { continue; }
+                if (dictionary.Stream == null || !dictionary.Stream.TryUncompress()) { continue; }
                 var deflated = new MemoryStream();
                 using (var zlib = new ZLibStream(deflated, CompressionLevel.Optimal))
                 {
