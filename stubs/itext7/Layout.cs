@@ -130,7 +130,7 @@ namespace iText.Layout
         }
 
         // Splits text into lines no wider than width (in thousandths of the font size); a word
-        // wider than that stands alone on its line.
+        // wider than that stands alone on its line. A character past '~' counts as wide as a digit.
         private static IEnumerable<string> Wrap(string text, double width)
         {
             string line = null;
