@@ -144,14 +144,14 @@ namespace UtilitatPdf
                 File.Delete(filename);
             }
 
-            if (list.Count == 1)
+            try
             {
-                // One file needs no merge, so it is copied as it is.
-                File.Copy(list[0].FileName, filename);
-            }
-            else
-            {
-                try
+                if (list.Count == 1)
+                {
+                    // One file needs no merge, so it is copied as it is.
+                    File.Copy(list[0].FileName, filename);
+                }
+                else
                 {
                     PdfMergeFiles merge = new PdfMergeFiles(filename, true);
                     foreach (var obj in list)
@@ -160,16 +160,16 @@ namespace UtilitatPdf
                     }
                     merge.Copy();
                 }
-                catch (IOException ex)
-                {
-                    MessageBox.Show("S'ha produit un error quan s'intentava escriure el fitxer:\n" + ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
-                    return;
-                }
-                catch (Exception ex)
-                {
-                    MessageBox.Show("S'ha produit un error desconegut:\n" + ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
-                    return;
-                }
+            }
+            catch (IOException ex)
+            {
+                MessageBox.Show("S'ha produit un error quan s'intentava escriure el fitxer:\n" + ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                return;
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show("S'ha produit un error desconegut:\n" + ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                return;
             }
 
             MergeFileOut.Text = string.Empty;
