@@ -16,6 +16,7 @@ namespace UtilitatPdf
         private PdfDocument _pdfDocument2;
         private PdfMerger _pdfMerger;
         private bool _mergeOK = false;
+        private bool _tmpIsMerged = false;
 
         private string _oldtmpFile = string.Empty;
         private string _tmpFile = string.Empty;
@@ -23,7 +24,7 @@ namespace UtilitatPdf
         private string _FinalPdfFile = string.Empty;
 
         /// <summary>
-        /// Every intermediate result goes here, and none of them is deleted.
+        /// Every intermediate result goes here, and is deleted once the next step or Copy has read it.
         /// </summary>
         private static string tmpFolder = Path.GetTempPath();
 
@@ -50,10 +51,7 @@ namespace UtilitatPdf
 
             if (_mergeOK)
             {
-                Random r = new Random();
-                // Range 1..99998 with a fresh Random each call, so two steps can draw the same
-                // name.
-                _oldtmpFile = tmpFolder + r.Next(1, 99999).ToString() + "tmpfile.pdf";
+                _oldtmpFile = tmpFolder + Guid.NewGuid().ToString() + "tmpfile.pdf";
 
                 try
                 {
@@ -67,6 +65,8 @@ namespace UtilitatPdf
                     _pdfMerger.Merge(_pdfDocument2, 1, _pdfDocument2.GetNumberOfPages());
 
                     Close();
+                    if (_tmpIsMerged) { File.Delete(_tmpFile); }
+                    _tmpIsMerged = true;
                 }
                 catch (IOException e)
                 {
@@ -80,6 +80,8 @@ namespace UtilitatPdf
                 }
                 finally
                 {
+                    // Releases the files when a step failed too; a second Close does nothing.
+                    Close();
                     // Runs even on failure, so the next AddFile starts from the new temp path
                     // whether it was written or not.
                     _tmpFile = _oldtmpFile;
@@ -101,6 +103,7 @@ namespace UtilitatPdf
             // Throws if the target exists; the constructor deleted it only when DeleteIfExists was
             // true.
             File.Copy(_tmpFile, _FinalPdfFile);
+            if (_tmpIsMerged) { File.Delete(_tmpFile); }
         }
 
         // Força alliberar recurs pdfDocument i pdfMerger
