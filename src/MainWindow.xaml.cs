@@ -88,8 +88,8 @@ namespace UtilitatPdf
             // Index is the zero-based position, the value btnDelete_Click passes to RemoveAt.
             for (int i = 0; i < data.Count; i++)
             {
-                PdfInfo asd = data[i];
-                asd.Index = i.ToString();
+                PdfInfo pdfInfo = data[i];
+                pdfInfo.Index = i.ToString();
             }
         }
 
@@ -98,8 +98,8 @@ namespace UtilitatPdf
         {
             Button btn = (Button)sender;
             // Tag holds the row's Index text, which SetOrder keeps equal to its position.
-            int x = int.Parse(btn.Tag.ToString());
-            list.RemoveAt(x);
+            int index = int.Parse(btn.Tag.ToString());
+            list.RemoveAt(index);
             SetOrder(list);
             // PdfInfo raises no change notice, so the view is rebound to show the new Index
             // values.
@@ -185,13 +185,11 @@ namespace UtilitatPdf
             if (CheckSameFolder.IsChecked == true)
             {
                 string src_folder, src_extension, src_filename;
-                // The names are swapped: src_filename holds the folder and src_folder holds the
-                // base name.
-                src_filename = Path.GetDirectoryName(InSignFile.Text);
-                src_folder = Path.GetFileNameWithoutExtension(InSignFile.Text);
+                src_folder = Path.GetDirectoryName(InSignFile.Text);
+                src_filename = Path.GetFileNameWithoutExtension(InSignFile.Text);
                 src_extension = Path.GetExtension(InSignFile.Text);
                 // Example: C:\a\doc.pdf gives C:\a\doc-sense-signatura.pdf.
-                destFile = src_filename + @"\" + src_folder + @"-sense-signatura" + src_extension;
+                destFile = src_folder + @"\" + src_filename + @"-sense-signatura" + src_extension;
             }
 
             // Check valors
@@ -293,7 +291,7 @@ namespace UtilitatPdf
             string ReplaceText = "<NIF_EDITAT>";
             string newText = string.Empty;
             string oldText = string.Empty;
-            bool badProcess = false;
+            bool processOK = false;
 
             try
             {
@@ -362,7 +360,7 @@ namespace UtilitatPdf
 
                     // Set only after the loop finishes; an IOException leaves it false. Other
                     // exceptions are not caught here.
-                    badProcess = true;
+                    processOK = true;
                 }
             }
             catch (IOException ex)
@@ -370,7 +368,7 @@ namespace UtilitatPdf
                 MessageBox.Show("S'ha produit un error:\n" + ex.Message, "Eror", MessageBoxButton.OK, MessageBoxImage.Error);
             }
 
-            return badProcess;
+            return processOK;
         }
 
         // Serveix per formatar el text extret de sota l'original i substituit NIF/CIF per <NIF_EDITAT>
