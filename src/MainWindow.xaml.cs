@@ -334,7 +334,7 @@ namespace UtilitatPdf
 
                                 // The new appearance has the widget's own size, so the text stays
                                 // inside the same box.
-                                PdfFormXObject xObject = new PdfFormXObject(new iText.Kernel.Geom.Rectangle(rectangle.ToRectangle()));
+                                PdfFormXObject xObject = new PdfFormXObject(rectangle.ToRectangle());
 
                                 iText.Layout.Canvas canvas = new iText.Layout.Canvas(xObject, outputDoc);
                                 // Line breaks are removed, so the whole box text shows as one
@@ -389,7 +389,7 @@ namespace UtilitatPdf
             PdfDictionary normalAppearance = pdfWidgetAnnotation.GetNormalAppearanceObject();
             if (normalAppearance is PdfStream)
             {
-                PdfDictionary resourceDic = ((PdfDictionary)normalAppearance).GetAsDictionary(PdfName.Resources);
+                PdfDictionary resourceDic = normalAppearance.GetAsDictionary(PdfName.Resources);
                 // With no Resources entry, fonts in the stream cannot be resolved, so the
                 // extracted text may be incomplete.
                 PdfResources resources = resourceDic != null ? new PdfResources(resourceDic)

@@ -185,8 +185,6 @@ namespace iText.Kernel.Geom
             Height = height;
         }
 
-        public Rectangle(Rectangle rect) : this(rect.X, rect.Y, rect.Width, rect.Height) { }
-
         // A PDF rectangle [x1 y1 x2 y2] names two opposite corners in either order.
         internal static Rectangle FromArray(PS.PdfArray array)
         {
