@@ -18,7 +18,7 @@ namespace UtilitatPdf
         private bool _mergeOK = false;
         private bool _tmpIsMerged = false;
 
-        private string _oldtmpFile = string.Empty;
+        private string _newTmpFile = string.Empty;
         private string _tmpFile = string.Empty;
         private string _tmpFile2 = string.Empty;
         private string _FinalPdfFile = string.Empty;
@@ -51,13 +51,13 @@ namespace UtilitatPdf
 
             if (_mergeOK)
             {
-                _oldtmpFile = tmpFolder + Guid.NewGuid().ToString() + "tmpfile.pdf";
+                _newTmpFile = tmpFolder + Guid.NewGuid().ToString() + "tmpfile.pdf";
 
                 try
                 {
                     // Append mode keeps the bytes of the running result as they are and adds the
                     // new pages after them.
-                    _pdfDocument = new PdfDocument(new PdfReader(_tmpFile), new PdfWriter(_oldtmpFile), new StampingProperties().UseAppendMode());
+                    _pdfDocument = new PdfDocument(new PdfReader(_tmpFile), new PdfWriter(_newTmpFile), new StampingProperties().UseAppendMode());
                     _pdfDocument2 = new PdfDocument(new PdfReader(_tmpFile2));
 
                     _pdfMerger = new PdfMerger(_pdfDocument);
@@ -84,9 +84,9 @@ namespace UtilitatPdf
                     Close();
                     // Runs even on failure, so the next AddFile starts from the new temp path
                     // whether it was written or not.
-                    _tmpFile = _oldtmpFile;
+                    _tmpFile = _newTmpFile;
                     _tmpFile2 = string.Empty;
-                    _oldtmpFile = string.Empty;
+                    _newTmpFile = string.Empty;
                     _mergeOK = false;
                 }
             }
